@@ -48,12 +48,7 @@ namespace iedigest
             FlowLayoutPanel Panel = new FlowLayoutPanel();
             Panel.Dock = DockStyle.Fill;
             Panel.FlowDirection = FlowDirection.TopDown;
-            Panel.Controls.AddRange(new Control[] { new Label(), DataCollectors, new Label(), StartURL, new Label(), IEWait, new Label(), Browser, HideBrowser, SkipKnownDifferences, CreateButton, CompareButton, CompareProgress });
-            string[] Labels = { "Data collectors", "Start URL", "Wait for the browser (seconds)", "Browser" };
-            for (int i = 0; i < Labels.Length; i++)
-            {
-                Panel.Controls[i * 2].Text = Labels[i];
-            }
+            Panel.Controls.AddRange(new Control[] { new Label { Text = "Data collectors" }, DataCollectors, new Label { Text = "Start URL" }, StartURL, new Label { Text = "Wait for the browser (seconds)" }, IEWait, new Label { Text = "Browser" }, Browser, HideBrowser, SkipKnownDifferences, CreateButton, CompareButton, CompareProgress });
             foreach (Control Item in Panel.Controls)
             {
                 Item.Width = 290;
