@@ -19,8 +19,7 @@ namespace iedigest
 
         /// <summary>
         /// iedigest.exe [/report [folder] | /compare report1.xml report2.xml [folder]]. A job
-        /// prints the path it wrote; /compare returns 1 where the difference report could not be
-        /// saved.
+        /// prints the path it wrote; /compare returns 1 where no difference report was written.
         /// </summary>
         [STAThread]
         public static int Main(string[] args)
@@ -56,7 +55,7 @@ namespace iedigest
                     Thread.Sleep(100);
                     Application.DoEvents();
                 }
-                if (CompareTool.CompareResult.XMLSaveError)
+                if (CompareTool.CompareResult.XMLSaveError || !System.IO.File.Exists(CompareTool.Path + CompareTool.FileName))
                 {
                     return 1;
                 }
