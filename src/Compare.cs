@@ -268,7 +268,8 @@ namespace iedigest
             Stream MyAssemblyStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceFile);
             // The output skeleton must contain IEDigest, DataCollectors, MainInfo/System1/Source,
             // MainInfo/System2/Source and Title nodes, or the lookups below throw.
-            XmlCmpOutput.Load(MyAssemblyStream);
+            using (MyAssemblyStream)
+                XmlCmpOutput.Load(MyAssemblyStream);
             // Add program version
             XmlCmpOutput.SelectSingleNode("//IEDigest").Attributes.Append(XmlCmpOutput.CreateAttribute("Version")).InnerText = Program.AppVersion;
 
@@ -341,7 +342,7 @@ namespace iedigest
                                 foreach (XmlNode N2 in N.ChildNodes)
                                 {
                                     // check if Reg value exist in both sides. If not create new node with value not found.
-                                    if (M.SelectSingleNode(N2.Name + "[contains(@Name,'" + N2.Attributes[0].InnerText + "')]") == null)
+                                    if (M.SelectSingleNode(N2.Name + "[@Name=" + XPathLiteral(N2.Attributes[0].InnerText) + "]") == null)
                                     {
                                         NewNode = XmlCmpOutput.CreateElement(N2.Name);
                                         NewNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Name")).InnerText = N2.Attributes[0].InnerText;
@@ -353,7 +354,7 @@ namespace iedigest
                                 foreach (XmlNode M2 in M.ChildNodes)
                                 {
                                     // check if Reg value exist in both sides. If not create new node with value not found.
-                                    if (N.SelectSingleNode(M2.Name + "[contains(@Name,'" + M2.Attributes[0].InnerText + "')]") == null)
+                                    if (N.SelectSingleNode(M2.Name + "[@Name=" + XPathLiteral(M2.Attributes[0].InnerText) + "]") == null)
                                     {
                                         NewNode = XmlCmpOutput.CreateElement(M2.Name);
                                         NewNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Name")).InnerText = M2.Attributes[0].InnerText;
@@ -365,8 +366,7 @@ namespace iedigest
                                 // Sort Nodes
                                 ArrayList MyArrayList = new ArrayList();
                                 // Sorting by value name and moving each value to the end, in name
-                                // order, puts both keys in the same order. The contains test can
-                                // pick the wrong value when one name is part of another.
+                                // order, puts both keys in the same order.
                                 foreach (XmlNode NN in N.SelectNodes("RegValue"))
                                     MyArrayList.Add(NN.Attributes["Name"].InnerText);
                                 if (MyArrayList.Count > 1)
@@ -374,12 +374,12 @@ namespace iedigest
                                     MyArrayList.Sort();
                                     foreach (string MyString in MyArrayList)
                                     {
-                                        SelNode1 = N.SelectSingleNode("RegValue[contains(@Name,'" + MyString + "')]");
+                                        SelNode1 = N.SelectSingleNode("RegValue[@Name=" + XPathLiteral(MyString) + "]");
                                         CloneNode = SelNode1.Clone();
                                         N.AppendChild(CloneNode);
                                         N.RemoveChild(SelNode1);
 
-                                        SelNode2 = M.SelectSingleNode("RegValue[contains(@Name,'" + MyString + "')]");
+                                        SelNode2 = M.SelectSingleNode("RegValue[@Name=" + XPathLiteral(MyString) + "]");
                                         CloneNode = SelNode2.Clone();
                                         M.AppendChild(CloneNode);
                                         M.RemoveChild(SelNode2);
@@ -478,6 +478,7 @@ namespace iedigest
             finally
             {
                 fs.Close();
+                s.Close();
             }
             e.Result = true;
         }
@@ -594,6 +595,18 @@ namespace iedigest
             }
         }
 
+        /// <summary>
+        /// The text as an XPath string literal; in concat() where it holds both kinds of quote.
+        /// </summary>
+        private static string XPathLiteral(string Text)
+        {
+            if (!Text.Contains("'"))
+                return "'" + Text + "'";
+            if (!Text.Contains("\""))
+                return "\"" + Text + "\"";
+            return "concat('" + Text.Replace("'", "',\"'\",'") + "')";
+        }
+
         private void bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             MyProgressBar.Value = e.ProgressPercentage;
@@ -601,8 +614,8 @@ namespace iedigest
 
         private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // e.Result is null if the worker threw, so this cast fails in that case.
-            if ((bool)e.Result == false)
+            // A worker that threw has no result and counts as a failed save.
+            if (e.Error != null || (bool)e.Result == false)
             {
                 CompareResult.XMLSaveError = true;
                 return;
@@ -611,7 +624,7 @@ namespace iedigest
             Process MyProcess = new Process();
             MyProcess.StartInfo.FileName = Program.ProcessName;
             MyProcess.StartInfo.UseShellExecute = true;
-            MyProcess.StartInfo.Arguments = Path + FileName;
+            MyProcess.StartInfo.Arguments = "\"" + Path + FileName + "\"";
             MyProcess.Start();
         }
     }

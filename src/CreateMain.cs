@@ -102,7 +102,8 @@ namespace iedigest
             Globals.RegistryKeyExcludeList.Clear();
             
             XmlDocument MyXMLInputDoc = new XmlDocument();
-            MyXMLInputDoc.Load(MyAssemblyStream);
+            using (MyAssemblyStream)
+                MyXMLInputDoc.Load(MyAssemblyStream);
             XmlNodeList AllNodes = MyXMLInputDoc.SelectNodes("//key");
             foreach (XmlNode MyNode in AllNodes)
             {

@@ -95,7 +95,7 @@ namespace iedigest
             }
 
             XmlDoc.Save(Path + FileName);
-            Process.Start(new ProcessStartInfo(Program.ProcessName, Path + FileName) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(Program.ProcessName, "\"" + Path + FileName + "\"") { UseShellExecute = true });
         }
 
         /// <summary>

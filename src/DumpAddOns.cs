@@ -35,7 +35,8 @@ namespace iedigest
             KeyList.Clear();
 
             XmlDocument xDoc = new XmlDocument();
-            xDoc.Load(resourceStream);
+            using (resourceStream)
+                xDoc.Load(resourceStream);
 
             XmlNodeList AddOnsNode = xDoc.SelectNodes("//key");
 
@@ -92,7 +93,7 @@ namespace iedigest
                                 
                                 if (tmpKey != null)
                                 {
-                                    AddOnFile = tmpKey.GetValue("").ToString();
+                                    AddOnFile = (tmpKey.GetValue("") ?? AddOnFile).ToString();
                                 }
                                 else
                                 {
@@ -100,7 +101,7 @@ namespace iedigest
 
                                     if (tmpKey != null)
                                     {
-                                        AddOnFile = tmpKey.GetValue("").ToString();
+                                        AddOnFile = (tmpKey.GetValue("") ?? AddOnFile).ToString();
                                     }
                                 }
 
@@ -178,7 +179,7 @@ namespace iedigest
                                         if (ServerKey32.GetValue("Assembly") != null)
                                         {
                                             string Assembly = ServerKey32.GetValue("Assembly").ToString();
-                                            AddOnName = Assembly.Substring(0, Assembly.IndexOf(','));
+                                            AddOnName = Assembly.Split(',')[0];
                                             FileName = "(Assembly - skipped)";
                                         }
                                     }

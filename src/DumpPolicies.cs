@@ -45,7 +45,8 @@ namespace iedigest
             Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
 
 			XmlDocument m_xmlPolicy = new XmlDocument();
-            m_xmlPolicy.Load(resourceStream);
+            using (resourceStream)
+                m_xmlPolicy.Load(resourceStream);
 
 			l_xmlPolicies = MainXmlDoc.SelectSingleNode("//Policies");
 
@@ -59,8 +60,8 @@ namespace iedigest
 					l_key = l_xmlSetting.Attributes[0].Value;
 
 					// The checks run in this order, so a path containing several hive names takes
-					// the last match: HKCU over HKCR over HKLM. l_hive keeps the previous key's
-					// hive when none matches.
+					// the last match: HKCU over HKCR over HKLM. l_hive stays empty when none matches.
+					l_hive = "";
 					if(l_key.Contains(HKLM))
 					{
 						l_hive = HKLM;
@@ -143,6 +144,7 @@ namespace iedigest
                                 DisplayOrderList.Add(l_sdesc);
 							}
 						}
+						l_regkey.Close();
 					}
 				}
 			}

@@ -194,7 +194,7 @@ namespace iedigest
             }
 
             //CVE-2013-3313
-            Key = "HKEY_LOCAL_MACHINE\\Microsoft\\Active Setup\\Installed Components";
+            Key = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Active Setup\\Installed Components";
 			Value = ReadRegistry(Key, "NoIE4StubProcessing");
 			if (Value == "y" || ShowAll)
 			{
@@ -444,7 +444,7 @@ namespace iedigest
 		public static bool Is64BitIntern()
 		{
 			bool is64bit = false;			
-			if (IntPtr.Size == 8)
+			if (Environment.Is64BitOperatingSystem)
 			{
 				is64bit = true;
 			}
@@ -570,6 +570,7 @@ namespace iedigest
 				{
 					myFileInformation.FileName = item;
 					myFileInformation.FileVersion = "n/a";
+					myFileInformation.FileLength = "n/a";
 					myFileInformation.ProductName = "n/a";
 					myFileInformation.Is3rdParty=true;
 					myFileInformation.FileDescription = "n/a";
@@ -623,7 +624,7 @@ namespace iedigest
 			            {
 			        		if (ParentProcessID!= (uint)item["ProcessId"])
 			        		{
-			        			break;
+			        			continue;
 			        		}
 			        		else
 			        		{
@@ -911,7 +912,7 @@ namespace iedigest
                 source = new System.Runtime.InteropServices.ComTypes.FILETIME();
                 source.dwHighDateTime = BitConverter.ToInt32(proxyserverdwords,4);
                 source.dwLowDateTime = BitConverter.ToInt32(proxyserverdwords, 0);
-                long fileTime = ((long)source.dwHighDateTime << 32) + source.dwLowDateTime;
+                long fileTime = ((long)source.dwHighDateTime << 32) + (uint)source.dwLowDateTime;
                 DateTime end = DateTime.FromFileTime(fileTime);
                 
                 Globals.ProxyInformation.LastKnownDetectTime = end.ToShortDateString() + " " + end.ToLongTimeString();
@@ -985,6 +986,7 @@ namespace iedigest
 			Microsoft.Win32.RegistryKey regsubkey = topKey.OpenSubKey(Key);
 			if (regsubkey != null && Name == null)
 			{
+				regsubkey.Close();
 				return "found";
 			}
 			
@@ -998,6 +1000,7 @@ namespace iedigest
 				{
 					Name = null;
 				}
+				regsubkey.Close();
 			}
 			else
 			{

@@ -1,5 +1,8 @@
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Xunit;
 
@@ -35,8 +38,18 @@ namespace iedigest.Tests
         {
             string Folder = Host.NewFolder();
             string Printed;
-            Assert.Equal(0, Host.Run(out Printed, "/compare", Report(Folder, "1.xml", RegKeys1, Policies1), Report(Folder, "2.xml", RegKeys2), Folder));
+            string Browser = Host.RecordingBrowser();
+            try
+            {
+                Program.ProcessName = Browser;
+                Assert.Equal(0, Host.Run(out Printed, "/compare", Report(Folder, "1.xml", RegKeys1, Policies1), Report(Folder, "2.xml", RegKeys2), Folder));
+            }
+            finally
+            {
+                Program.ProcessName = "iexplore.exe";
+            }
             Assert.True(File.Exists(Path.Combine(Folder, "iedigestdf.xslt")));
+            Assert.True(Host.Opened(Browser, Printed));
             return Host.Load(Printed);
         }
 
@@ -45,13 +58,13 @@ namespace iedigest.Tests
         {
             XmlDocument Difference = CompareReports(
                 Key("Same", "A", "1") + Key("Changed", "A", "1", "B", "2") + Key("Only1", "X", "1"),
-                Key("Same", "A", "1") + Key("Changed", "A", "1", "B", "3", "C", "4") + Key("Only2", "Y", "1"));
+                Key("Same", "A", "1") + Key("Changed", "A", "1", "B", "3", "C", "4", "It&apos;s", "5") + Key("Only2", "Y", "1"));
 
             Assert.Equal(new[] { "Changed", "Changed" }, Host.Attributes(Difference, "//DataCollector[@Name='Xml Both Registry Settings']//RegKey", "Name"));
             XmlNode Changed1 = Difference.SelectSingleNode("//RegKey[@System='1both']");
             XmlNode Changed2 = Difference.SelectSingleNode("//RegKey[@System='2both']");
-            Assert.Equal(new[] { "B|String|2", "C|-|-" }, Changed1.ChildNodes.Cast<XmlNode>().Select(Item => Item.Attributes["Name"].Value + "|" + Item.Attributes["Type"].Value + "|" + Item.InnerText));
-            Assert.Equal(new[] { "B|String|3", "C|String|4" }, Changed2.ChildNodes.Cast<XmlNode>().Select(Item => Item.Attributes["Name"].Value + "|" + Item.Attributes["Type"].Value + "|" + Item.InnerText));
+            Assert.Equal(new[] { "B|String|2", "C|-|-", "It's|-|-" }, Changed1.ChildNodes.Cast<XmlNode>().Select(Item => Item.Attributes["Name"].Value + "|" + Item.Attributes["Type"].Value + "|" + Item.InnerText));
+            Assert.Equal(new[] { "B|String|3", "C|String|4", "It's|String|5" }, Changed2.ChildNodes.Cast<XmlNode>().Select(Item => Item.Attributes["Name"].Value + "|" + Item.Attributes["Type"].Value + "|" + Item.InnerText));
             Assert.Equal(new[] { "Only1" }, Host.Attributes(Difference, "//DataCollector[@Name='Xml1 Only Registry Settings']//RegKey", "Name"));
             Assert.Equal(new[] { "Only2" }, Host.Attributes(Difference, "//DataCollector[@Name='Xml2 Only Registry Settings']//RegKey", "Name"));
             Assert.Empty(Difference.SelectNodes("//RegKey[@Name='Same'] | //Property"));
@@ -92,6 +105,23 @@ namespace iedigest.Tests
             string Folder = Host.NewFolder();
             string Printed;
             Assert.Equal(1, Host.Run(out Printed, "/compare", Report(Folder, "1.xml", Key("A", "V", "1")), Report(Folder, "2.xml", Key("A", "V", "2")), Path.Combine(Folder, "missing")));
+        }
+
+        [Fact]
+        public void AnEntryWithoutANameCountsAsASaveError()
+        {
+            string Folder = Host.NewFolder();
+            string RegKey = "<RegKey Key='A'><RegValue Name='V' Type='String'>1</RegValue></RegKey>";
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            BackgroundWorker Worker = new BackgroundWorker();
+            Compare CompareTool = new Compare(Worker);
+            Program.StartCompare(CompareTool, Report(Folder, "1.xml", RegKey), Report(Folder, "2.xml", RegKey.Replace(">1<", ">2<")), Folder);
+            while (Worker.IsBusy)
+            {
+                Thread.Sleep(100);
+                Application.DoEvents();
+            }
+            Assert.True(CompareTool.CompareResult.XMLSaveError);
         }
     }
 }

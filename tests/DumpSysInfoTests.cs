@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,11 @@ namespace iedigest.Tests
             Assert.Equal("failed", DumpSysInfo.GetFileVersion("/no/such/file.dll"));
         }
 
+        /// <summary>
+        /// A detect time whose FILETIME has the top bit of its low half set.
+        /// </summary>
+        private static readonly DateTime Detected = new DateTime(2026, 12, 14, 15, 0, 0, DateTimeKind.Utc);
+
         private static byte[] ConnectionSettings(int ProxyFlag, int AutoProxyDiscoveryFlags)
         {
             MemoryStream Stream = new MemoryStream();
@@ -30,7 +36,7 @@ namespace iedigest.Tests
             }
             Writer.Write(AutoProxyDiscoveryFlags);
             Writer.Write(0);
-            Writer.Write(0L);
+            Writer.Write(Detected.ToFileTimeUtc());
             Writer.Write(new byte[28]);
             return Stream.ToArray();
         }
@@ -50,6 +56,7 @@ namespace iedigest.Tests
                 Assert.Equal("<local>;*.test", Globals.ProxyInformation.ProxyBypass);
                 Assert.Equal("http://config.test/proxy.pac", Globals.ProxyInformation.AutoConfigUrl);
                 Assert.Equal("0x01 (USER_SET)", Globals.ProxyInformation.AutoProxyDiscoveryFlagsString);
+                Assert.Equal(Detected.ToLocalTime().ToShortDateString() + " " + Detected.ToLocalTime().ToLongTimeString(), Globals.ProxyInformation.LastKnownDetectTime);
 
                 // Without the PROXY and AUTO_PROXY_URL flags their strings are not in use.
                 Connections.SetValue("DefaultConnectionSettings", ConnectionSettings(0x09, 0x0D));
@@ -77,12 +84,14 @@ namespace iedigest.Tests
             RegistryKey Zoom = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Internet Explorer\Zoom");
             RegistryKey Settings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
             RegistryKey JScript = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Classes\CLSID\{f414c260-6ac0-11cf-b6d1-00aa00bbbb58}\InprocServer32");
+            RegistryKey Components = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Active Setup\Installed Components");
             string[] Before = Warnings();
             try
             {
                 Zoom.SetValue("ZoomFactor", 100000);
                 Settings.SetValue("MaxConnectionsPerServer", 16);
                 JScript.SetValue("", @"C:\Tools\otherscript.dll");
+                Components.SetValue("NoIE4StubProcessing", "y");
                 string[] After = Warnings();
 
                 Assert.Contains(Before, Item => Item.StartsWith("ZoomFactor "));
@@ -91,12 +100,15 @@ namespace iedigest.Tests
                 Assert.Contains(After, Item => Item.StartsWith("MaxConnectionsPerServer "));
                 Assert.DoesNotContain(Before, Item => Item.Contains("Non default script engine"));
                 Assert.Contains(After, Item => Item.Contains("otherscript.dll has been referenced instead of JSCRIPT.DLL"));
+                Assert.DoesNotContain(Before, Item => Item.StartsWith("NoIE4StubProcessing "));
+                Assert.Contains(After, Item => Item.StartsWith("NoIE4StubProcessing "));
             }
             finally
             {
                 Zoom.SetValue("ZoomFactor", 125000);
                 Settings.DeleteValue("MaxConnectionsPerServer");
                 JScript.SetValue("", @"C:\Windows\System32\jscript.dll");
+                Components.DeleteValue("NoIE4StubProcessing");
             }
         }
     }

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -32,9 +34,33 @@ namespace iedigest.Tests
             }
         }
 
+        /// <summary>
+        /// A new folder, with a space in its name.
+        /// </summary>
         public static string NewFolder()
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "iedigest " + Guid.NewGuid())).FullName;
+        }
+
+        /// <summary>
+        /// A browser that writes the arguments of its last start, one a line, to its own path
+        /// plus ".args", and stays up through the module collector's wait.
+        /// </summary>
+        public static string RecordingBrowser()
+        {
+            string Browser = Path.Combine(NewFolder(), "iexplore.exe");
+            File.WriteAllText(Browser, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\nsleep 2\n");
+            Process.Start("chmod", "+x \"" + Browser + "\"").WaitForExit();
+            return Browser;
+        }
+
+        /// <summary>
+        /// True where the browser was last started, within five seconds, with the file as its one
+        /// argument.
+        /// </summary>
+        public static bool Opened(string Browser, string FileName)
+        {
+            return SpinWait.SpinUntil(() => File.Exists(Browser + ".args") && File.ReadAllText(Browser + ".args") == FileName + "\n", 5000);
         }
 
         public static XmlDocument Load(string FileName)
