@@ -38,18 +38,9 @@ namespace iedigest.Tests
         {
             string Folder = Host.NewFolder();
             string Printed;
-            string Browser = Host.RecordingBrowser();
-            try
-            {
-                Program.ProcessName = Browser;
-                Assert.Equal(0, Host.Run(out Printed, "/compare", Report(Folder, "1.xml", RegKeys1, Policies1), Report(Folder, "2.xml", RegKeys2), Folder));
-            }
-            finally
-            {
-                Program.ProcessName = "iexplore.exe";
-            }
+            Assert.Equal(0, Host.Run(out Printed, "/compare", Report(Folder, "1.xml", RegKeys1, Policies1), Report(Folder, "2.xml", RegKeys2), Folder));
             Assert.True(File.Exists(Path.Combine(Folder, "iedigestdf.xslt")));
-            Assert.True(Host.Opened(Browser, Printed));
+            Assert.True(Host.Opened(Printed));
             return Host.Load(Printed);
         }
 

@@ -16,13 +16,21 @@ namespace iedigest.Tests
     internal static class Host
     {
         /// <summary>
-        /// Runs the program's command line and returns its exit code and what it printed.
+        /// A browser that writes the arguments of its last start, one a line, to its own path
+        /// plus ".args", and stays up through the module collector's wait.
+        /// </summary>
+        private static readonly string Browser = RecordingBrowser();
+
+        /// <summary>
+        /// Runs the program's command line with the recording browser and returns its exit code
+        /// and what it printed.
         /// </summary>
         public static int Run(out string Printed, params string[] Arguments)
         {
             StringWriter Output = new StringWriter();
             TextWriter Console = System.Console.Out;
             System.Console.SetOut(Output);
+            Program.ProcessName = Browser;
             try
             {
                 return Program.Main(Arguments);
@@ -30,6 +38,7 @@ namespace iedigest.Tests
             finally
             {
                 System.Console.SetOut(Console);
+                Program.ProcessName = "iexplore.exe";
                 Printed = Output.ToString().Trim();
             }
         }
@@ -42,11 +51,7 @@ namespace iedigest.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "iedigest " + Guid.NewGuid())).FullName;
         }
 
-        /// <summary>
-        /// A browser that writes the arguments of its last start, one a line, to its own path
-        /// plus ".args", and stays up through the module collector's wait.
-        /// </summary>
-        public static string RecordingBrowser()
+        private static string RecordingBrowser()
         {
             string Browser = Path.Combine(NewFolder(), "iexplore.exe");
             File.WriteAllText(Browser, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\nsleep 2\n");
@@ -55,10 +60,10 @@ namespace iedigest.Tests
         }
 
         /// <summary>
-        /// True where the browser was last started, within five seconds, with the file as its one
-        /// argument.
+        /// True where the recording browser was last started, within five seconds, with the file
+        /// as its one argument.
         /// </summary>
-        public static bool Opened(string Browser, string FileName)
+        public static bool Opened(string FileName)
         {
             return SpinWait.SpinUntil(() => File.Exists(Browser + ".args") && File.ReadAllText(Browser + ".args") == FileName + "\n", 5000);
         }

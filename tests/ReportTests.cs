@@ -14,19 +14,10 @@ namespace iedigest.Tests
         {
             string Folder = Host.NewFolder();
             string Printed;
-            string Browser = Host.RecordingBrowser();
-            try
-            {
-                Program.ProcessName = Browser;
-                Assert.Equal(0, Host.Run(out Printed, "/report", Folder));
-            }
-            finally
-            {
-                Program.ProcessName = "iexplore.exe";
-            }
+            Assert.Equal(0, Host.Run(out Printed, "/report", Folder));
 
             Assert.Matches("^" + Folder + "/" + Environment.MachineName + @"_\d{8}_\d{6}\.xml$", Printed);
-            Assert.True(Host.Opened(Browser, Printed));
+            Assert.True(Host.Opened(Printed));
             XmlDocument Report = Host.Load(Printed);
             Assert.Equal(CreateReport.DataCollectorNames, Report.SelectNodes("//Tools/Tool").Cast<XmlNode>().Select(Item => Item.InnerText));
             Assert.NotNull(Report.SelectSingleNode("//SystemInformation/Property[@Name='64Bit']/PropertyAttribute[@Name='Value']"));
