@@ -52,11 +52,11 @@ namespace iedigest
 		/// </summary>
 		public static void CreateXML(XmlDocument MainXmlDoc)
 		{
-			bool AddOnCreated = false;
+			bool ServerFileFound = false;
 
 			XmlNode AddOnsNode, AddOnNode, FileInfoNode, FileNode, FileAttributeNode;
 
-			RegistryKey AddOnsKey, tmpKey, ProcessKey = null, DomainKey;
+			RegistryKey AddOnsKey, tmpKey, ClsidKey = null, Wow6432ClsidKey;
 
             ArrayList DisplayOrderList = new ArrayList();
 
@@ -79,106 +79,106 @@ namespace iedigest
                             // registration.
                             string[] TmpKeyName = AddOnsKey.GetSubKeyNames();
 
-                            string AddOnFile, AddOnName;
+                            string AddOnGuid, AddOnName;
 
                             for (int i = 0; i < TmpKeyName.Length; i++)
                             {
-                                AddOnCreated = false;
-                                AddOnFile = TmpKeyName[i];
+                                ServerFileFound = false;
+                                AddOnGuid = TmpKeyName[i];
 
                                 // A TreatAs key redirects to another CLSID; its default value
                                 // replaces the one looked up. The 32-bit view under Wow6432Node is
                                 // tried only when the native view has no TreatAs key.
-                                tmpKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"CLSID\" + AddOnFile + @"\TreatAs");
+                                tmpKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"CLSID\" + AddOnGuid + @"\TreatAs");
                                 
                                 if (tmpKey != null)
                                 {
-                                    AddOnFile = (tmpKey.GetValue("") ?? AddOnFile).ToString();
+                                    AddOnGuid = (tmpKey.GetValue("") ?? AddOnGuid).ToString();
                                 }
                                 else
                                 {
-                                    tmpKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + AddOnFile + @"\TreatAs");
+                                    tmpKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + AddOnGuid + @"\TreatAs");
 
                                     if (tmpKey != null)
                                     {
-                                        AddOnFile = (tmpKey.GetValue("") ?? AddOnFile).ToString();
+                                        AddOnGuid = (tmpKey.GetValue("") ?? AddOnGuid).ToString();
                                     }
                                 }
 
                                 AddOnName = "(value not set)";
 
-                                ProcessKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"CLSID\" + AddOnFile);
+                                ClsidKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"CLSID\" + AddOnGuid);
                                 
                                 // The Wow6432Node registration is looked up only on 64-bit
                                 // systems; on 32-bit systems only the native view is used.
                                 if (Globals.Is64Bit)
                                 {
-                                    DomainKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + AddOnFile);
+                                    Wow6432ClsidKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + AddOnGuid);
                                 }
                                 else
                                 {
-                                    DomainKey = null; 
+                                    Wow6432ClsidKey = null; 
                                 }
 
-                                if (ProcessKey != null || DomainKey != null)
+                                if (ClsidKey != null || Wow6432ClsidKey != null)
                                 {
                                     AddOnNode = AddOnsNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("Add-On"));
                                     FileInfoNode = AddOnNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileInformation"));
 
-                                    AddOnNode.Attributes.Append(MainXmlDoc.CreateAttribute("AddOnGUID")).InnerText = AddOnFile;
+                                    AddOnNode.Attributes.Append(MainXmlDoc.CreateAttribute("AddOnGUID")).InnerText = AddOnGuid;
 
                                     // When only the 32-bit registration exists, it supplies the
                                     // name and server keys.
-                                    if (ProcessKey == null)
+                                    if (ClsidKey == null)
                                     {
-                                        ProcessKey = DomainKey;
+                                        ClsidKey = Wow6432ClsidKey;
                                     }
 
-                                    if (ProcessKey.GetValue("") != null)
+                                    if (ClsidKey.GetValue("") != null)
                                     {
-                                        AddOnName = ProcessKey.GetValue("").ToString();
+                                        AddOnName = ClsidKey.GetValue("").ToString();
                                     }
-                                    else if (DomainKey != null && DomainKey.GetValue("") != null)
+                                    else if (Wow6432ClsidKey != null && Wow6432ClsidKey.GetValue("") != null)
                                     {
-                                        AddOnName = DomainKey.GetValue("").ToString();
+                                        AddOnName = Wow6432ClsidKey.GetValue("").ToString();
                                     }
 
                                     // The file is searched in this order: InProcServer32 default
                                     // value, then LocalServer32 default value, then a managed
-                                    // "Assembly" value. Only the first two set AddOnCreated, so
+                                    // "Assembly" value. Only the first two set ServerFileFound, so
                                     // only they get a version lookup.
-                                    RegistryKey ServerKey32 = ProcessKey.OpenSubKey(@"InProcServer32");
+                                    RegistryKey InProcServerKey = ClsidKey.OpenSubKey(@"InProcServer32");
 
                                     string FileName = "(failed)";
 
-                                    if (ServerKey32 != null)
+                                    if (InProcServerKey != null)
                                     {
-                                        if (ServerKey32.GetValue("") != null)
+                                        if (InProcServerKey.GetValue("") != null)
                                         {
-                                            FileName = ServerKey32.GetValue("").ToString();
-                                            AddOnCreated = true;
+                                            FileName = InProcServerKey.GetValue("").ToString();
+                                            ServerFileFound = true;
                                         }
                                     }
 
                                     if (FileName == "(failed)")
                                     {
-                                        RegistryKey ServerKey64 = ProcessKey.OpenSubKey(@"LocalServer32");
+                                        RegistryKey LocalServerKey = ClsidKey.OpenSubKey(@"LocalServer32");
 
-                                        if (ServerKey64 != null)
+                                        if (LocalServerKey != null)
                                         {
-                                            if (ServerKey64.GetValue("") != null)
+                                            if (LocalServerKey.GetValue("") != null)
                                             {
-                                                FileName = ServerKey64.GetValue("").ToString();
-                                                AddOnCreated = true;
+                                                FileName = LocalServerKey.GetValue("").ToString();
+                                                ServerFileFound = true;
                                             }
                                         }
                                     }
 
-                                    if (FileName == "(failed)" && ServerKey32 != null)
+                                    if (FileName == "(failed)" && InProcServerKey != null)
                                     {
-                                        if (ServerKey32.GetValue("Assembly") != null)
+                                        if (InProcServerKey.GetValue("Assembly") != null)
                                         {
-                                            string Assembly = ServerKey32.GetValue("Assembly").ToString();
+                                            string Assembly = InProcServerKey.GetValue("Assembly").ToString();
                                             AddOnName = Assembly.Split(',')[0];
                                             FileName = "(Assembly - skipped)";
                                         }
@@ -208,7 +208,7 @@ namespace iedigest
 
                                     FileAttributeNode = FileNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileAttribute"));
                                     FileAttributeNode.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = "FileVersion";
-                                    if (AddOnCreated)
+                                    if (ServerFileFound)
                                     {
                                         // Versions above 5 go through DumpSysInfo.GetFileVersion;
                                         // older ones read FileVersionInfo directly and write
