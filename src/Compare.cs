@@ -98,16 +98,16 @@ namespace iedigest
         /// With a progress bar, progress events are wired and the bar is shown while the worker
         /// runs.
         /// </summary>
-        public Compare(ProgressBar ProgressBarObject, BackgroundWorker ThreadObject)
+        public Compare(ProgressBar ProgressBarObject, BackgroundWorker Worker)
         {
-            CompareThread = ThreadObject;
+            CompareThread = Worker;
             MyProgressBar = ProgressBarObject;
             ShowProgressBar = true;
         }
 
-        public Compare(BackgroundWorker ThreadObject)
+        public Compare(BackgroundWorker Worker)
         {
-            CompareThread = ThreadObject;
+            CompareThread = Worker;
             ShowProgressBar = false;
         }
 
@@ -235,9 +235,9 @@ namespace iedigest
             if (ShowProgressBar)
                 MyProgressBar.Visible = true;
 
-            ThreadObject DataCollectorListObject = new ThreadObject();
-            DataCollectorListObject.Ref1 = XMLRef1;
-            DataCollectorListObject.Ref2 = XMLRef2;
+            ThreadObject MyThreadObject = new ThreadObject();
+            MyThreadObject.Ref1 = XMLRef1;
+            MyThreadObject.Ref2 = XMLRef2;
             // The handlers are added on every call, so calling Start twice on the same worker runs
             // each handler twice.
             CompareThread.DoWork += new System.ComponentModel.DoWorkEventHandler(bw_DoWork);
@@ -245,7 +245,7 @@ namespace iedigest
             if (ShowProgressBar)
                 CompareThread.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(bw_ProgressChanged);
             CompareThread.WorkerReportsProgress = true;
-            CompareThread.RunWorkerAsync(DataCollectorListObject);
+            CompareThread.RunWorkerAsync(MyThreadObject);
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace iedigest
 
                 foreach (XmlNode N in XMLNode1.SelectNodes(Node))
                 {
-                    bool CheckRegKey = false;
+                    bool RegKeyRemoved = false;
                     foreach (XmlNode M in XMLNode2.SelectNodes(Node))
                     {
                         // Pairs are matched on the Name attribute. Every entry must have one, or
@@ -319,7 +319,7 @@ namespace iedigest
                                     // sides.
                                     if (N.Attributes[0].Value.Contains(regKey.BaseKey + "\\" + regKey.Key))
                                     {
-                                        CheckRegKey = true;
+                                        RegKeyRemoved = true;
                                         XMLNode1.RemoveChild(N);
                                         XMLNode2.RemoveChild(M);
                                         break;
@@ -328,7 +328,7 @@ namespace iedigest
                             }
                             // After a removal the loop over report 2 is left; moving on would keep
                             // enumerating a changed list.
-                            if (CheckRegKey)
+                            if (RegKeyRemoved)
                                 break;
                             // Add attribute used by stylesheets
                             N.Attributes.Append(XmlCmpOutput.CreateAttribute("System")).InnerText = "1both";
@@ -546,7 +546,7 @@ namespace iedigest
                                 // Index1 is not advanced after a removal, because the next child
                                 // slides into the same index.
                                 int Index1 = 0;
-                                bool SkipTwoLoops = false;
+                                bool ChildRemoved = false;
                                 while (Index1 < N.ChildNodes.Count)
                                 {
                                     if (!M.HasChildNodes)
@@ -569,13 +569,13 @@ namespace iedigest
                                         if (IsChildEqual)
                                         {
                                             N.RemoveChild(N.ChildNodes.Item(Index1));
-                                            SkipTwoLoops = true;
+                                            ChildRemoved = true;
                                             M.RemoveChild(M.ChildNodes.Item(Index2));
                                             break;
                                         }
                                     }
-                                    if (SkipTwoLoops)
-                                        SkipTwoLoops = false;
+                                    if (ChildRemoved)
+                                        ChildRemoved = false;
                                     else
                                         Index1++;
                                 }

@@ -588,10 +588,10 @@ namespace iedigest
 		
 		// Checks if the CompanyName string is Microsoft or not
 		// used for Color coding the external .dlls 
-        public static bool CheckFor3rdParty(String ProductName) 
+        public static bool CheckFor3rdParty(String CompanyName) 
         {
 		    bool returnValue = true;
-		    if ((ProductName.StartsWith("Microsoft")) || (ProductName.StartsWith(" Microsoft")) || (ProductName == "failed"))
+		    if ((CompanyName.StartsWith("Microsoft")) || (CompanyName.StartsWith(" Microsoft")) || (CompanyName == "failed"))
 		    {
 		    	returnValue = false;
 		    }
