@@ -38,19 +38,19 @@ namespace iedigest
             bool isIe = false;
 
 
-			string l_hive = "", l_key, l_value, l_sValue, l_name, l_sdesc;
+			string l_hive = "", l_key, l_value, l_valueName, l_name, l_sdesc;
 
             const string resourceName = "iedigest.Resources.gpreportTemplate.xml";
 
             Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
 
-			XmlDocument m_xmlPolicy = new XmlDocument();
+			XmlDocument l_xmlTemplate = new XmlDocument();
             using (resourceStream)
-                m_xmlPolicy.Load(resourceStream);
+                l_xmlTemplate.Load(resourceStream);
 
 			l_xmlPolicies = MainXmlDoc.SelectSingleNode("//Policies");
 
-			l_xmlSettings = m_xmlPolicy.SelectNodes("//Regkey");
+			l_xmlSettings = l_xmlTemplate.SelectNodes("//Regkey");
 			foreach(XmlNode l_xmlSetting in l_xmlSettings)
 			{
 				// if its a regkey that contains values
@@ -126,7 +126,7 @@ namespace iedigest
 							{
 								// get the registry key which should be set 
 								l_value = l_regkey.GetValue(l_xmlChild.Attributes[0].Value).ToString();
-								l_sValue = l_xmlChild.Attributes[0].Value.ToString();
+								l_valueName = l_xmlChild.Attributes[0].Value.ToString();
 								l_sdesc = l_xmlChild.Attributes[2].Value.ToString();
 
 								// write data to XML file
@@ -134,7 +134,7 @@ namespace iedigest
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText=l_name;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("DisplayName")).InnerText=l_sdesc;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegistryKey")).InnerText=l_hive + "\\" + l_key;
-								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegValueName")).InnerText=l_sValue;
+								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegValueName")).InnerText=l_valueName;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("isIE")).InnerText=isIe.ToString();	
 	
 								l_xmlPolicyAttribute = l_xmlPolicy.AppendChild((XmlNode) MainXmlDoc.CreateElement("PolicyAttribute"));
