@@ -286,7 +286,7 @@ namespace iedigest
                 string Node = "//" + DCO.Node.Substring(DCO.Node.LastIndexOf('/') + 1);
                 DataCollector = XmlCmpOutput.CreateElement("DataCollector");
                 DataCollector.Attributes.Append(XmlCmpOutput.CreateAttribute("Name")).InnerText = DCO.DataCollectorObjectXmlBoth;
-                (DataCollector.AppendChild(XmlCmpOutput.CreateElement("Data")) as XmlElement).AppendChild(XmlCmpOutput.CreateElement(MainNode.Replace("//", "")));
+                DataCollector.AppendChild(XmlCmpOutput.CreateElement("Data")).AppendChild(XmlCmpOutput.CreateElement(MainNode.Replace("//", "")));
                 DataCollectors.AppendChild(DataCollector);
                 DataCollectors.AppendChild(XmlCreateDataCollector(DCO.DataCollectorObjectXml1Only, MainNode.Replace("//", "")));
                 DataCollectors.AppendChild(XmlCreateDataCollector(DCO.DataCollectorObjectXml2Only, MainNode.Replace("//", "")));

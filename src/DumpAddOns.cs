@@ -122,8 +122,8 @@ namespace iedigest
 
                                 if (ClsidKey != null || Wow6432ClsidKey != null)
                                 {
-                                    AddOnNode = AddOnsNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("Add-On"));
-                                    FileInfoNode = AddOnNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileInformation"));
+                                    AddOnNode = AddOnsNode.AppendChild(MainXmlDoc.CreateElement("Add-On"));
+                                    FileInfoNode = AddOnNode.AppendChild(MainXmlDoc.CreateElement("FileInformation"));
 
                                     AddOnNode.Attributes.Append(MainXmlDoc.CreateAttribute("AddOnGUID")).InnerText = AddOnGuid;
 
@@ -199,14 +199,14 @@ namespace iedigest
 
                                     AddOnNode.Attributes.Append(MainXmlDoc.CreateAttribute("ModuleName")).InnerText = Path.GetFileName(FileName);
 
-                                    FileNode = FileInfoNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("File"));
+                                    FileNode = FileInfoNode.AppendChild(MainXmlDoc.CreateElement("File"));
                                     FileNode.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = FileName;
 
-                                    FileAttributeNode = FileNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileAttribute"));
+                                    FileAttributeNode = FileNode.AppendChild(MainXmlDoc.CreateElement("FileAttribute"));
                                     FileAttributeNode.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = "FileName";
                                     FileAttributeNode.InnerText = FileName;
 
-                                    FileAttributeNode = FileNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileAttribute"));
+                                    FileAttributeNode = FileNode.AppendChild(MainXmlDoc.CreateElement("FileAttribute"));
                                     FileAttributeNode.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = "FileVersion";
                                     if (ServerFileFound)
                                     {
@@ -241,7 +241,7 @@ namespace iedigest
                                         FileAttributeNode.InnerText = "failed";
                                     }
 
-                                    FileAttributeNode = FileNode.AppendChild((XmlNode)MainXmlDoc.CreateElement("FileAttribute"));
+                                    FileAttributeNode = FileNode.AppendChild(MainXmlDoc.CreateElement("FileAttribute"));
                                     FileAttributeNode.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = "CompanyName";
                                     try
                                     {

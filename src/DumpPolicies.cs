@@ -120,24 +120,24 @@ namespace iedigest
 						{
 							// Template children carry, by position, the value name, the policy
 							// name and the description. A policy name of "0" is never reported.
-							l_name = l_xmlChild.Attributes[1].Value.ToString();
+							l_name = l_xmlChild.Attributes[1].Value;
 
 							if(l_name != "0" && l_regkey.GetValue(l_xmlChild.Attributes[0].Value) != null)
 							{
 								// get the registry key which should be set 
 								l_value = l_regkey.GetValue(l_xmlChild.Attributes[0].Value).ToString();
-								l_valueName = l_xmlChild.Attributes[0].Value.ToString();
-								l_sdesc = l_xmlChild.Attributes[2].Value.ToString();
+								l_valueName = l_xmlChild.Attributes[0].Value;
+								l_sdesc = l_xmlChild.Attributes[2].Value;
 
 								// write data to XML file
-								l_xmlPolicy = l_xmlPolicies.AppendChild((XmlNode) MainXmlDoc.CreateElement("Policy"));
+								l_xmlPolicy = l_xmlPolicies.AppendChild(MainXmlDoc.CreateElement("Policy"));
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText=l_name;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("DisplayName")).InnerText=l_sdesc;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegistryKey")).InnerText=l_hive + "\\" + l_key;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegValueName")).InnerText=l_valueName;
 								l_xmlPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("isIE")).InnerText=isIe.ToString();	
 	
-								l_xmlPolicyAttribute = l_xmlPolicy.AppendChild((XmlNode) MainXmlDoc.CreateElement("PolicyAttribute"));
+								l_xmlPolicyAttribute = l_xmlPolicy.AppendChild(MainXmlDoc.CreateElement("PolicyAttribute"));
 								l_xmlPolicyAttribute.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText="RegValue";
 								l_xmlPolicyAttribute.InnerText=l_value;
 
