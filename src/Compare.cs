@@ -273,7 +273,7 @@ namespace iedigest
             // Add program version
             XmlCmpOutput.SelectSingleNode("//IEDigest").Attributes.Append(XmlCmpOutput.CreateAttribute("Version")).InnerText = Program.AppVersion;
 
-            XmlNode DataCollector, DataCollectorRef1Only, DataCollectorRef2Only, DataCollectors, XMLNode1, XMLNode2, MyAttribute, MyNode, SelNode1, SelNode2, CloneNode;
+            XmlNode DataCollector, DataCollectorRef1Only, DataCollectorRef2Only, DataCollectors, XMLNode1, XMLNode2, MyNode, SelNode1, SelNode2, CloneNode;
             DataCollectors = XmlCmpOutput.SelectSingleNode("//DataCollectors");
             MyNode = XmlCmpOutput.SelectSingleNode("//MainInfo/System1/Source");
             MyNode.InnerText = Globals.System1XMLSource;

@@ -107,15 +107,14 @@ namespace iedigest
             XmlNodeList AllNodes = MyXMLInputDoc.SelectNodes("//key");
             foreach (XmlNode MyNode in AllNodes)
             {
-                // This struct is built but never added; the switch below creates its own copies.
                 Globals.RegistryKeyStruct RegKey = new Globals.RegistryKeyStruct(MyNode.ParentNode.Name, MyNode.InnerText);
                 switch (MyNode.ParentNode.ParentNode.Name)
                 {
                     case "include":
-                        Globals.RegistryKeyIncludeList.Add(new Globals.RegistryKeyStruct(MyNode.ParentNode.Name, MyNode.InnerText));
+                        Globals.RegistryKeyIncludeList.Add(RegKey);
                         break;
                     case "exclude":
-                        Globals.RegistryKeyExcludeList.Add(new Globals.RegistryKeyStruct(MyNode.ParentNode.Name, MyNode.InnerText));
+                        Globals.RegistryKeyExcludeList.Add(RegKey);
                         break;
                 }
             }

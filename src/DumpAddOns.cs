@@ -60,7 +60,7 @@ namespace iedigest
 
             ArrayList DisplayOrderList = new ArrayList();
 
-            CreateAddOnsList("iedigest.Resources.AddOnsKeys.xml");
+            CreateAddOnsList("iedigest.Resources." + XMLKeyFile);
 
 			AddOnsNode = MainXmlDoc.SelectSingleNode("//Add-Ons");
 
@@ -178,8 +178,7 @@ namespace iedigest
                                     {
                                         if (InProcServerKey.GetValue("Assembly") != null)
                                         {
-                                            string Assembly = InProcServerKey.GetValue("Assembly").ToString();
-                                            AddOnName = Assembly.Split(',')[0];
+                                            AddOnName = InProcServerKey.GetValue("Assembly").ToString().Split(',')[0];
                                             FileName = "(Assembly - skipped)";
                                         }
                                     }

@@ -393,9 +393,7 @@ namespace iedigest
 		{
 			string regName = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 		    RegistryKey key = Registry.LocalMachine.OpenSubKey(regName);
-		    string ProductName = key.GetValue("ProductName").ToString();
-		    
-		    return ProductName;
+		    return key.GetValue("ProductName").ToString();
 		}
 		
 		private string GetIEVersion()
@@ -443,12 +441,7 @@ namespace iedigest
 		
 		public static bool Is64BitIntern()
 		{
-			bool is64bit = false;			
-			if (Environment.Is64BitOperatingSystem)
-			{
-				is64bit = true;
-			}
-			return is64bit;
+			return Environment.Is64BitOperatingSystem;
 		}
 		
 		// Returns path to desktop of current user
@@ -501,8 +494,7 @@ namespace iedigest
 			if (ProcessWait > 10) {  ProcessWait = 10; }
 			if (ProcessWait < 1) {  ProcessWait = 1; }
 			
-			int i;
-			for (i = 0; i < ProcessWait * 10; i++)
+			for (int i = 0; i < ProcessWait * 10; i++)
 			{
 				System.Threading.Thread.Sleep(100);
 				Application.DoEvents();
@@ -590,16 +582,7 @@ namespace iedigest
 		// used for Color coding the external .dlls 
         public static bool CheckFor3rdParty(String CompanyName) 
         {
-		    bool returnValue = true;
-		    if ((CompanyName.StartsWith("Microsoft")) || (CompanyName.StartsWith(" Microsoft")) || (CompanyName == "failed"))
-		    {
-		    	returnValue = false;
-		    }
-		    else
-		    {
-		    	returnValue = true;
-		    }
-		    return returnValue;
+		    return !(CompanyName.StartsWith("Microsoft") || CompanyName.StartsWith(" Microsoft") || CompanyName == "failed");
 		}
         private static int GetChildProcessID(int ParentProcessID)
         {
@@ -719,28 +702,15 @@ namespace iedigest
         	//Checks if this Windows version is UAC enabled OS (Vista and higher)
         	get
         	{
-        		if (OSMajorVersion > 5)
-        		{
-        			return true;
-        		}
-        		return false;
+        		return OSMajorVersion > 5;
         	}
         }
         
         public bool bUACEnabled()
         {
         	//Checks if UAC (User Account Control) is enabled
-        	bool bUAC = false;
 			string key =@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
-			string value = ReadRegistry(key, "EnableLUA");
-			if (value != null)
-			{
-				if (value == "1")
-				{
-					bUAC = true;
-				}
-			}
-			return bUAC;
+			return ReadRegistry(key, "EnableLUA") == "1";
         }
         
         public void SetGlobalProxyInformation()
@@ -760,7 +730,6 @@ namespace iedigest
             string version;
 
 			byte[] defaultConnectionSettings;
-			defaultConnectionSettings = new byte[4];
 
 			RegistryKey myKey = Registry.CurrentUser;
 			RegistryKey regsubkey = myKey.OpenSubKey(key);
